@@ -1,0 +1,90 @@
+using System;
+using System.Text;
+using System.Windows.Forms;
+using log4net;
+using log4net.Appender;
+using log4net.Config;
+using log4net.Core;
+
+namespace USB.FilterWheel.Controller {
+	public class CommsLogForm : Form {
+		private System.ComponentModel.IContainer components = null;
+		private TextBox textBox1;
+		private readonly StringBuilder _bld = new StringBuilder();
+    
+		public CommsLogForm() {
+			InitializeComponent();
+			IAppender logEventsForm = new MyAppender {
+				                                                   Threshold = Level.Debug
+			                                                   };
+			((MyAppender) logEventsForm).OnLogEvent += AppOnOnLogEvent;
+			// Registers this appender with the root logger, so every log4net message at Debug or
+			// above reaches the form.
+			BasicConfigurator.Configure(logEventsForm);
+		}
+
+		private void AppOnOnLogEvent(object sender, LogEventArgs logEventArgs) {
+			_bld.Append(MakeMessage(logEventArgs.Event));
+			// Log events can arrive on any thread, so the text box update is marshalled to the UI
+			// thread; the buffer still grows while the form is hidden.
+			BeginInvoke(new EventHandler<CommsLogEventArgs>(LogText), sender, null);
+		}
+
+		private string MakeMessage(LoggingEvent commsLogEventArgs) {
+			return commsLogEventArgs.RenderedMessage + "\r\n";
+		}
+
+		private void LogText(object sender, CommsLogEventArgs e) {
+			if (Visible)
+				UpdateTextBox();
+		}
+
+		private void UpdateTextBox() {
+			textBox1.SuspendLayout();
+			// The box mirrors the buffer, so only the characters past the box's current length are
+			// appended; this holds only while nothing else edits the text.
+			textBox1.AppendText(_bld.ToString().Substring(textBox1.Text.Length));
+			textBox1.Select(textBox1.Text.Length, 0);
+			textBox1.ScrollToCaret();
+			textBox1.ResumeLayout();
+		}
+
+		private void CommsLogForm_FormClosed(object sender, FormClosedEventArgs e) {
+		}
+
+		protected override void Dispose(bool disposing) {
+			if (disposing && components != null) {
+				components.Dispose();
+			}
+			base.Dispose(disposing);
+		}
+
+		private void InitializeComponent() {
+			textBox1 = new System.Windows.Forms.TextBox();
+			SuspendLayout();
+			// 
+			// textBox1
+			//
+			textBox1.Dock = System.Windows.Forms.DockStyle.Fill;
+			textBox1.Location = new System.Drawing.Point(0, 0);
+			textBox1.Multiline = true;
+			textBox1.Name = "textBox1";
+			textBox1.ScrollBars = System.Windows.Forms.ScrollBars.Both;
+			textBox1.Size = new System.Drawing.Size(438, 406);
+			textBox1.TabIndex = 0;
+			// 
+			// CommsLogForm
+			// 
+			AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
+			AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+			ClientSize = new System.Drawing.Size(438, 406);
+			Controls.Add(textBox1);
+			Name = "CommsLogForm";
+			ShowIcon = false;
+			Text = "Serial Comms Log";
+			FormClosed += new System.Windows.Forms.FormClosedEventHandler(CommsLogForm_FormClosed);
+			ResumeLayout(false);
+			PerformLayout();
+		}
+  }
+}
