@@ -1,5 +1,5 @@
 namespace USB.FilterWheel.Controller {
-	internal class FilterSettings {
+	public class FilterSettings {
 		private readonly int _position;
 		private readonly RegistrySettings _registrySettings;
 

@@ -351,7 +351,7 @@ namespace USB.FilterWheel.Controller
         /// Get the calibration steps used by the controller
         /// </summary>
         /// <returns></returns>
-        internal int GetCalibration()
+        public int GetCalibration()
         {
             if (FirmwareVersionAtLeast("1.7.0"))
             {
@@ -378,7 +378,7 @@ namespace USB.FilterWheel.Controller
         /// Sets the calibration offset used by the wheel controller.
         /// </summary>
         /// <param name="p"></param>
-        internal void SetCalibration(int p)
+        public void SetCalibration(int p)
         {
             GetPosition(); // snapshot the position before we start
             bool supported = FirmwareVersionAtLeast("2.0.0");
@@ -401,7 +401,7 @@ namespace USB.FilterWheel.Controller
             }
         }
 
-        internal int GetJitter()
+        public int GetJitter()
         {
             if (FirmwareVersionAtLeast("1.6.4"))
             {
@@ -418,7 +418,7 @@ namespace USB.FilterWheel.Controller
             }
         }
 
-        internal void SetJitter(int newval)
+        public void SetJitter(int newval)
         {
             if (newval < 1 || newval > 9)
                 throw new ArgumentOutOfRangeException("newval");

@@ -11,7 +11,7 @@ namespace USB.FilterWheel.Controller
     public class WheelSettings
     {
         public event EventHandler<EventArgs> FiltersChanged;
-        internal FilterSettings[] Positions = new FilterSettings[0];
+        public FilterSettings[] Positions = new FilterSettings[0];
         readonly RegistrySettings _registrySettings;
         string _defaultPort;
 

@@ -117,7 +117,7 @@ namespace USB.FilterWheel.Controller
     /// Searches speed and threshold settings for the fastest measured wheel movement. Each setting
     /// is measured on the hardware at most once.
     /// </summary>
-    class WheelTuner
+    public class WheelTuner
     {
         readonly WheelController _wc;
 
@@ -268,7 +268,7 @@ namespace USB.FilterWheel.Controller
             // measures whatever the wheel is set to.
             _wc.SetSpeed(parameters.Speed);
             _wc.SetThreshold(parameters.Threshold);
-            WheelMeasurer wm = new WheelMeasurer(_wc, retryOnError: true);
+            WheelMeasurer wm = new WheelMeasurer(_wc, onlyShortMoves: true);
             WheelMeasurementResults result = wm.Execute();
 
             _results[parameters] = result;
