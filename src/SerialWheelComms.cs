@@ -91,24 +91,23 @@ namespace USB.FilterWheel.Controller
                 }
 
                 var text = Encoding.ASCII.GetString(buffer, 0, count);
-                var lines = SplitLines(text);
-                foreach (var line in lines)
+                // A line answers only the message that was waiting when it completed.
+                lock (_lock)
                 {
-                    _log.InfoFormat("Received: {0}", line);
+                    foreach (var line in SplitLines(text))
+                    {
+                        _log.InfoFormat("Received: {0}", line);
+                        if (_awaitingReply && _reply == null)
+                        {
+                            _reply = line;
+                            Monitor.PulseAll(_lock);
+                        }
+                    }
                 }
 
                 if (OnReceivedText != null)
                 {
                     OnReceivedText(this, new ReceivedTextEventArgs { Text = text });
-                }
-
-                lock (_lock)
-                {
-                    if (_awaitingReply && _reply == null && lines.Count > 0)
-                    {
-                        _reply = lines[0];
-                        Monitor.PulseAll(_lock);
-                    }
                 }
             }
         }

@@ -8,9 +8,11 @@ set to 115200 baud it is the bootloader, which takes a firmware image a byte at 
     python3 stubs/wheel.py [--hardware NAME] [--firmware X.Y.Z] [--slots N] [--link PATH] [--image FILE]
 """
 import argparse
+import fcntl
 import os
 import pty
 import select
+import struct
 import sys
 import termios
 import time
@@ -120,17 +122,25 @@ def bootloading(slave):
     return termios.tcgetattr(slave)[5] == termios.B115200
 
 
+def unread(slave):
+    """How many bytes the wheel has sent that its client has not read yet."""
+    return struct.unpack("i", fcntl.ioctl(slave, termios.FIONREAD, b"\0\0\0\0"))[0]
+
+
 def bootloader(master, slave, image):
     """Prompts with 'g' until it reads 'r', then takes one byte after each 'y'/'x' prompt, until the
-    port's speed changes: then it has rebooted, keeps the image and reports slot 1."""
+    port's speed changes: then it has rebooted, keeps the image and reports slot 1. A 'g' follows half
+    a second after the last one was read, so that none is on its way when the client answers 'r'."""
     received = bytearray()
     started = False
     prompt = b"y"
-    last_g = 0.0
+    idle_since = 0.0
     while bootloading(slave):
-        if not started and time.time() - last_g >= 0.5:
+        if not started and unread(slave):
+            idle_since = time.time()
+        elif not started and time.time() - idle_since >= 0.5:
             os.write(master, b"g")
-            last_g = time.time()
+            idle_since = time.time()
         if not select.select([master], [], [], 0.02)[0]:
             continue
         for byte in os.read(master, 4096):
@@ -142,6 +152,10 @@ def bootloader(master, slave, image):
                 continue
             os.write(master, prompt)
             prompt = b"x" if prompt == b"y" else b"y"
+    if started:
+        # The last byte was written before the port was set to another speed.
+        while select.select([master], [], [], 0.05)[0]:
+            received += os.read(master, 4096)
     if image:
         with open(image, "wb") as f:
             f.write(received)

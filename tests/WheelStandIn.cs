@@ -14,16 +14,12 @@ namespace USB.FilterWheel.Controller.Tests
     {
         private readonly Process _process;
 
-        public WheelStandIn(string options = "") : this(Path.Combine(RepoFolder, "stubs", "wheel.py") + " " + options, true)
-        {
-        }
-
-        private WheelStandIn(string arguments, bool redirect)
+        private WheelStandIn(string arguments)
         {
             _process = Process.Start(new ProcessStartInfo("python3", arguments)
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = redirect
+                RedirectStandardOutput = true
             });
             Port = _process.StandardOutput.ReadLine();
         }
@@ -31,11 +27,19 @@ namespace USB.FilterWheel.Controller.Tests
         public string Port { get; private set; }
 
         /// <summary>
+        /// The stand-in wheel, with wheel.py's options.
+        /// </summary>
+        public static WheelStandIn Start(string options = "")
+        {
+            return new WheelStandIn(Path.Combine(RepoFolder, "stubs", "wheel.py") + " " + options);
+        }
+
+        /// <summary>
         /// A pseudo-terminal that nobody answers.
         /// </summary>
         public static WheelStandIn Silent()
         {
-            return new WheelStandIn("-c \"import os, pty, time; m, s = pty.openpty(); print(os.ttyname(s), flush=True); time.sleep(300)\"", true);
+            return new WheelStandIn("-c \"import os, pty, time; m, s = pty.openpty(); print(os.ttyname(s), flush=True); time.sleep(300)\"");
         }
 
         public static string RepoFolder
