@@ -27,35 +27,39 @@ namespace USB.FilterWheel.Controller
 
         public string GetStringValue(string name, string defaultValue)
         {
-            using (var key = Registry.CurrentUser.OpenSubKey(_keyPath))
-            {
-                var value = key == null ? null : key.GetValue(name);
-                return value == null ? defaultValue : value.ToString();
-            }
+            var value = GetValue(name);
+            return value == null ? defaultValue : value.ToString();
         }
 
         public int GetIntValue(string name, int defaultValue)
         {
-            using (var key = Registry.CurrentUser.OpenSubKey(_keyPath))
-            {
-                var value = key == null ? null : key.GetValue(name);
-                return value == null ? defaultValue : Convert.ToInt32(value);
-            }
+            var value = GetValue(name);
+            return value == null ? defaultValue : Convert.ToInt32(value);
         }
 
         public void SetStringValue(string name, string value)
         {
-            using (var key = Registry.CurrentUser.CreateSubKey(_keyPath))
-            {
-                key.SetValue(name, value ?? "", RegistryValueKind.String);
-            }
+            SetValue(name, value ?? "", RegistryValueKind.String);
         }
 
         public void SetIntValue(string name, int value)
         {
+            SetValue(name, value, RegistryValueKind.DWord);
+        }
+
+        private object GetValue(string name)
+        {
+            using (var key = Registry.CurrentUser.OpenSubKey(_keyPath))
+            {
+                return key == null ? null : key.GetValue(name);
+            }
+        }
+
+        private void SetValue(string name, object value, RegistryValueKind kind)
+        {
             using (var key = Registry.CurrentUser.CreateSubKey(_keyPath))
             {
-                key.SetValue(name, value, RegistryValueKind.DWord);
+                key.SetValue(name, value, kind);
             }
         }
 
