@@ -11,6 +11,7 @@ namespace USB.FilterWheel.Controller {
 		private System.ComponentModel.IContainer components = null;
 		private TextBox textBox1;
 		private readonly StringBuilder _bld = new StringBuilder();
+		private int _shownLength;
     
 		public CommsLogForm() {
 			InitializeComponent();
@@ -24,7 +25,8 @@ namespace USB.FilterWheel.Controller {
 		}
 
 		private void AppOnOnLogEvent(object sender, LogEventArgs logEventArgs) {
-			_bld.Append(MakeMessage(logEventArgs.Event));
+			lock (_bld)
+				_bld.Append(MakeMessage(logEventArgs.Event));
 			// Log events can arrive on any thread, so the text box update is marshalled to the UI
 			// thread; the buffer still grows while the form is hidden.
 			BeginInvoke(new EventHandler<CommsLogEventArgs>(LogText), sender, null);
@@ -41,9 +43,12 @@ namespace USB.FilterWheel.Controller {
 
 		private void UpdateTextBox() {
 			textBox1.SuspendLayout();
-			// The box mirrors the buffer, so only the characters past the box's current length are
-			// appended; this holds only while nothing else edits the text.
-			textBox1.AppendText(_bld.ToString().Substring(textBox1.Text.Length));
+			// Only the characters of the buffer not yet shown are appended, so text the user types
+			// into the box stays and does not shift the buffer.
+			lock (_bld) {
+				textBox1.AppendText(_bld.ToString().Substring(_shownLength));
+				_shownLength = _bld.Length;
+			}
 			textBox1.Select(textBox1.Text.Length, 0);
 			textBox1.ScrollToCaret();
 			textBox1.ResumeLayout();

@@ -56,7 +56,8 @@ namespace USB.FilterWheel.Controller
 
         /// <summary>
         /// Each step reports its own failure through SendProgress and returns early, leaving
-        /// _result false. The finally block closes the port on every path.
+        /// _result false; a port error outside the upload's own handling is reported the same way.
+        /// The finally block closes the port on every path.
         /// </summary>
         public void ThreadProc()
         {
@@ -73,6 +74,10 @@ namespace USB.FilterWheel.Controller
 
                 SendProgress(0, "Bootloader Detected");
                 _result = SendFirmware();
+            }
+            catch (Exception ex)
+            {
+                SendProgress(0, "Update of firmware failed (try again!) : " + ex.Message);
             }
             finally
             {

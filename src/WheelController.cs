@@ -228,12 +228,15 @@ namespace USB.FilterWheel.Controller
             // There are race conditions with serial comms so we need to hold the UI up and pump messages
             task = Task.Factory.StartNew(() => result = _comms.SendMessage(p, timeout));
             
-            // Task exceptions are not rethrown, so a faulted send returns an empty string.
             while (!task.IsCompleted && !task.IsFaulted)
             {
                 Application.DoEvents();
                 Thread.Sleep(1);
             }
+
+            // A faulted send rethrows its exception, e.g. when the port has gone.
+            if (task.IsFaulted)
+                throw task.Exception.InnerException;
 
             return result;
         }
@@ -252,8 +255,8 @@ namespace USB.FilterWheel.Controller
 
         public short GetPosition()
         {
-            // Unknown position (0) and the first slot both report 0.
-            if (_currentPos == 0)
+            // Unknown (0) or moving (-1) position and the first slot all report 0.
+            if (_currentPos <= 0)
                 return 0;
             return (short) (_currentPos - 1);
         } 
@@ -275,27 +278,32 @@ namespace USB.FilterWheel.Controller
             if (value < 0 || value >= _slots)
                 throw new ArgumentOutOfRangeException("value");
 
-            // An uninitialized wheel is never moved and reports zero elapsed time.
-            if (_currentPos == 0)
+            // A wheel whose position is unknown, or still moving after a failed move, is never
+            // moved and reports zero elapsed time.
+            if (_currentPos <= 0)
                 return TimeSpan.Zero;
 
             _error = null;
             // Converts to the firmware's 1-based slot number.
             value++;
+            // Marks the wheel as moving before the command goes out, so only a fresh position
+            // report can satisfy the wait below.
+            short from = _currentPos;
+            _currentPos = -1;
             switch (direction ?? _direction)
             {
                 case WheelDirection.Forward:
                     {
                         // Forward steps wrap modulo Slots, e.g. from 4 to 2 with 5 slots gives
                         // (2-4+5)%5 = 3.
-                        int advances = ((value - _currentPos)+Slots)%Slots;
+                        int advances = ((value - from)+Slots)%Slots;
                         _comms.PostMessage("F" + advances);    
                     }
                     break;
 
                 case WheelDirection.Reverse:
                     {
-                        int backs = ((_currentPos - value) + Slots) % Slots;
+                        int backs = ((from - value) + Slots) % Slots;
                         _comms.PostMessage("B" + backs);    
                     }
                        
@@ -306,12 +314,10 @@ namespace USB.FilterWheel.Controller
                     break;
 
                 default:
+                    _currentPos = from;
                     throw new ArgumentOutOfRangeException();
             }
 
-            // Marks the wheel as moving, so only a fresh position report can satisfy the wait
-            // below.
-            _currentPos = -1;
             _sw = new Stopwatch();
             _sw.Start();
 

@@ -70,6 +70,24 @@ namespace USB.FilterWheel.Controller.Tests
         }
 
         [Fact]
+        public void AFailedMoveLeavesThePositionUnknownUntilReset()
+        {
+            // Firmware before 1.6.5 is taken to have five slots, so this three-slot wheel refuses slot 5.
+            using (var wheel = WheelStandIn.Start("--firmware 1.5.0 --slots 3"))
+            using (var wc = Open(wheel))
+            {
+                Assert.Throws<InvalidOperationException>(() => wc.GotoPosition(4, WheelDirection.Shortest));
+                Assert.False(wc.IsInitialized);
+                Assert.Equal(0, wc.GetPosition());
+                Assert.Equal(TimeSpan.Zero, wc.GotoPosition(1));
+
+                wc.ResetWheel();
+                wc.GotoPosition(1);
+                Assert.Equal(1, wc.GetPosition());
+            }
+        }
+
+        [Fact]
         public void ResetAndFactoryDefaultsReturnToTheFirstSlot()
         {
             using (var wheel = WheelStandIn.Start())
@@ -158,6 +176,13 @@ namespace USB.FilterWheel.Controller.Tests
                 Assert.Contains("Sent: F2", log);
                 Assert.Contains("Received: P3", log);
                 Assert.Contains("Movement took", log);
+
+                // A note typed into the box stays, and later traffic is added after it.
+                var box = (TextBox)form.Controls[0];
+                box.AppendText("Checked filter order before tonight's run\r\n");
+                wc.SendInfoEvent("Run started");
+                Application.DoEvents();
+                Assert.EndsWith("Checked filter order before tonight's run\r\nRun started\r\n", box.Text);
             }
         }
     }

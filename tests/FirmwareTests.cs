@@ -114,6 +114,27 @@ namespace USB.FilterWheel.Controller.Tests
         }
 
         [Fact]
+        public void AWheelUnpluggedDuringTheUpdateIsReported()
+        {
+            var file = WriteHexFile(_folder, "up.hex", "Wheel", "3.4.0", Record(0x0000, 0x12), ":00000001FF");
+            var progress = new List<string>();
+
+            using (var wheel = WheelStandIn.Start())
+            {
+                var updater = new FirmwareUpdater(file, wheel.Port, "3.4.0");
+                updater.OnProgress += (s, e) =>
+                    {
+                        progress.Add(e.Status);
+                        if (e.Status == "Bootloader Detected")
+                            wheel.Dispose();
+                    };
+
+                Assert.False(updater.Execute());
+            }
+            Assert.StartsWith("Update of firmware failed (try again!) : ", progress.Last());
+        }
+
+        [Fact]
         public void DeclinedFirmwareIsNotOfferedAndTheWheelStaysConnected()
         {
             string hardware = "Wheel-" + Guid.NewGuid().ToString("N");

@@ -55,7 +55,8 @@ namespace USB.FilterWheel.Controller.Tests
 
         public void Dispose()
         {
-            _process.Kill();
+            if (!_process.HasExited)
+                _process.Kill();
             _process.WaitForExit();
         }
     }
