@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Windows.Forms;
 using log4net;
-using log4net.Appender;
 using log4net.Config;
 using log4net.Core;
 
@@ -15,16 +14,14 @@ namespace USB.FilterWheel.Controller {
     
 		public CommsLogForm() {
 			InitializeComponent();
-			IAppender logEventsForm = new MyAppender {
-				                                                   Threshold = Level.Debug
-			                                                   };
-			((MyAppender) logEventsForm).OnLogEvent += AppOnOnLogEvent;
+			var appender = new MyAppender {Threshold = Level.Debug};
+			appender.OnLogEvent += Appender_OnLogEvent;
 			// Registers this appender with the root logger, so every log4net message at Debug or
 			// above reaches the form.
-			BasicConfigurator.Configure(logEventsForm);
+			BasicConfigurator.Configure(appender);
 		}
 
-		private void AppOnOnLogEvent(object sender, LogEventArgs logEventArgs) {
+		private void Appender_OnLogEvent(object sender, LogEventArgs logEventArgs) {
 			lock (_bld)
 				_bld.Append(MakeMessage(logEventArgs.Event));
 			// Log events can arrive on any thread, so the text box update is marshalled to the UI
@@ -32,8 +29,8 @@ namespace USB.FilterWheel.Controller {
 			BeginInvoke(new EventHandler<CommsLogEventArgs>(LogText), sender, null);
 		}
 
-		private string MakeMessage(LoggingEvent commsLogEventArgs) {
-			return commsLogEventArgs.RenderedMessage + "\r\n";
+		private string MakeMessage(LoggingEvent loggingEvent) {
+			return loggingEvent.RenderedMessage + "\r\n";
 		}
 
 		private void LogText(object sender, CommsLogEventArgs e) {
