@@ -98,7 +98,7 @@ namespace USB.FilterWheel.Controller
         {
             _comms = new SerialWheelComms();
             _comms.Init(_port);
-            _comms.OnReceivedText += m_comms_OnReceivedText;
+            _comms.OnReceivedText += Comms_OnReceivedText;
         }
 
         public void CheckForNewFirmware(IWin32Window parent)
@@ -149,7 +149,7 @@ namespace USB.FilterWheel.Controller
         /// <summary>
         /// Runs on the comms receive thread and splits buffered text into lines on CR or LF.
         /// </summary>
-        void m_comms_OnReceivedText(object sender, ReceivedTextEventArgs e)
+        void Comms_OnReceivedText(object sender, ReceivedTextEventArgs e)
         {
             // We need to handle the fact that returned content may come through in multiple events
             _received.Append(e.Text);
@@ -390,17 +390,17 @@ namespace USB.FilterWheel.Controller
             bool supported = FirmwareVersionAtLeast("2.0.0");
             // Calibration changes one step per command, e.g. from 3 to -2 sends five decrement
             // commands.
-            int current = p - GetCalibration();
-            if (current > 0)
+            int steps = p - GetCalibration();
+            if (steps > 0)
             {
-                for (int i = 0; i < current; i++)
+                for (int i = 0; i < steps; i++)
                 {
                     SendCommand(supported ? "(1" :"C1");
                 }
             }
             else
             {
-                for (int i = 0; i < -current; i++)
+                for (int i = 0; i < -steps; i++)
                 {
                     SendCommand(supported ? ")1" : "C2");
                 }
@@ -419,8 +419,7 @@ namespace USB.FilterWheel.Controller
                 // from the reply.
                 SendCommand("]]");
                 string s = SendCommand("[[");
-                int val = Int32.Parse(StripUpToNumber(s));
-                return val;
+                return Int32.Parse(StripUpToNumber(s));
             }
         }
 
@@ -473,8 +472,7 @@ namespace USB.FilterWheel.Controller
             if (String.IsNullOrEmpty(numberHolder))
                 throw new InvalidDataException(String.Format("No numeric result received to command '{0}', got result '{1}'",
                     command, reply));
-            int result = Int32.Parse(numberHolder);
-            return result;
+            return Int32.Parse(numberHolder);
         }
 
         /// <summary>
@@ -542,7 +540,7 @@ namespace USB.FilterWheel.Controller
                 string s = SendCommand("I2", 1000);
                 if (s == "P1")
                     break;
-                System.Threading.Thread.Sleep(1000);
+                Thread.Sleep(1000);
                 Application.DoEvents();
 
             }
@@ -594,8 +592,7 @@ namespace USB.FilterWheel.Controller
 
         public int GetNumericThreshold()
         {
-            int x = GetNumericResult("I7", 5000, 9);
-            return x;
+            return GetNumericResult("I7", 5000, 9);
         }
 
         public string GetPulseWidth()
