@@ -47,7 +47,7 @@ namespace USB.FilterWheel.Controller
         private void MeasureTimings()
         {
             // See the same times computed for forwards and reverse slots
-            int maxSlots = this._onlyShortMoves ? (_wc.Slots/2) : (_wc.Slots - 1); 
+            int maxSlots = _onlyShortMoves ? (_wc.Slots/2) : (_wc.Slots - 1); 
             for (int i = 2; i <= maxSlots; i++)
             {
                 MeasureMoveTimings(i, WheelDirection.Forward);
@@ -59,18 +59,18 @@ namespace USB.FilterWheel.Controller
         {
             // We move distance steps a number of times we update the current position between movements. Every slots/distance 
             // movements, we also move the wheel without recording to maintain the correct position
-            int _totalDisplacement = 0;
+            int totalDisplacement = 0;
             int slots = _wc.Slots;
             for (int n = 0; n < slots; n++)
             {
                 // Each time the total moved is a whole number of turns, an extra unrecorded step
                 // shifts the start, so different slots are covered.
-                if (_totalDisplacement%slots == 0 && _totalDisplacement > 0)
+                if (totalDisplacement%slots == 0 && totalDisplacement > 0)
                 {
-                    MoveWheel(1, direction, @record:false);
+                    MoveWheel(1, direction, record: false);
                 }
                 MoveWheel(distance, direction);
-                _totalDisplacement += distance;
+                totalDisplacement += distance;
             }
         }
 
