@@ -163,8 +163,7 @@ namespace USB.FilterWheel.Controller
                 WheelMeasurementResults result = Measure(logText, settings);
 
                 SuggestedAction action = result.GetSuggestedChange();
-                WheelParameters newSettings = settings.Adjust(logText, action);
-                settings = newSettings;
+                settings = settings.Adjust(logText, action);
             } while (!_results.ContainsKey(settings));
         }
 
@@ -251,10 +250,7 @@ namespace USB.FilterWheel.Controller
             // least one result.
             double maxSpeed = _results.Max(x => x.Value.GetAverageSpeed());
 
-            KeyValuePair<WheelParameters, WheelMeasurementResults> pair =
-                _results.First(x => x.Value.GetAverageSpeed() == maxSpeed);
-
-            return pair;
+            return _results.First(x => x.Value.GetAverageSpeed() == maxSpeed);
         }
 
         WheelMeasurementResults GetMeasurementsFor(WheelParameters parameters)
