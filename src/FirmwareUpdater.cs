@@ -240,11 +240,11 @@ namespace USB.FilterWheel.Controller
             public int ProgressPercent;
         }
 
-        private void SendProgress(int iProgress, string status)
+        private void SendProgress(int progress, string status)
         {
             if (OnProgress != null)
             {
-                OnProgress(this, new ProgressEventArgs { ProgressPercent = iProgress, Status = status });
+                OnProgress(this, new ProgressEventArgs { ProgressPercent = progress, Status = status });
             }
         }
 
@@ -258,8 +258,8 @@ namespace USB.FilterWheel.Controller
         {
             var lines = File.ReadAllLines(firmwarefile);
             var filterlines = lines.Where(x => !string.IsNullOrEmpty(x) && !x.StartsWith(":"));
-            var filterlines2 = filterlines.Where(x => x.Contains(':'));
-            var keyValuePairs = filterlines2.Select(x => x.Split(new[] { ':' }, 2));
+            var keyValueLines = filterlines.Where(x => x.Contains(':'));
+            var keyValuePairs = keyValueLines.Select(x => x.Split(new[] { ':' }, 2));
             var dict = keyValuePairs.ToDictionary(x => x[0].ToLower(), x => x[1]);
             string target = dict.ContainsKey("target") ? dict["target"] : "";
             string version = dict.ContainsKey("version") ? dict["version"] : "";
@@ -277,9 +277,8 @@ namespace USB.FilterWheel.Controller
         private static string GetFirmwareFolder(string deviceName)
         {
             var baseDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            var dir1 = Path.Combine(baseDir, "Firmware");
-            var searchDir = Path.Combine(dir1, deviceName);
-            return searchDir;
+            var firmwareDir = Path.Combine(baseDir, "Firmware");
+            return Path.Combine(firmwareDir, deviceName);
         }
 
         public static string FindFirmwareFile(string deviceName, FirmwareVersion version)
