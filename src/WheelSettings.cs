@@ -77,9 +77,9 @@ namespace USB.FilterWheel.Controller
             _registrySettings.SetStringValue("COMPort", DefaultPort);
             _registrySettings.SetStringValue("Direction", Direction.ToString());
 
-            foreach (FilterSettings t in Positions)
+            foreach (FilterSettings position in Positions)
             {
-                t.Save();
+                position.Save();
             }
         }
 
