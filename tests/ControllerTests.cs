@@ -5,7 +5,8 @@ using Xunit;
 namespace USB.FilterWheel.Controller.Tests
 {
     /// <summary>
-    /// Jobs 1 to 4 and 8 of shared/DESIGN.md, through WheelController on the stand-in wheel.
+    /// Connecting, moving, resetting, motor parameters and the comms log, through WheelController on
+    /// the stand-in wheel.
     /// </summary>
     public class ControllerTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace USB.FilterWheel.Controller.Tests
 {
     /// <summary>
-    /// Job 7 of shared/DESIGN.md: finding a newer firmware file, and uploading it through the
+    /// Firmware updates: finding a newer firmware file, and uploading it through the
     /// bootloader of the stand-in wheel.
     /// </summary>
     public class FirmwareTests : IDisposable

@@ -5,7 +5,7 @@ using Xunit;
 namespace USB.FilterWheel.Controller.Tests
 {
     /// <summary>
-    /// Job 6 of shared/DESIGN.md and the firmware reminder, kept in the registry. Each test takes a
+    /// Each wheel's settings and the firmware reminder, kept in the registry. Each test takes a
     /// fresh wheel id, as the registry files outlive the run.
     /// </summary>
     public class SettingsTests

@@ -7,7 +7,7 @@ using Xunit;
 namespace USB.FilterWheel.Controller.Tests
 {
     /// <summary>
-    /// Job 5 of shared/DESIGN.md, and the rules the search follows.
+    /// Auto-tuning speed and threshold, and the rules the search follows.
     /// </summary>
     public class TunerTests
     {
