@@ -1,9 +1,9 @@
 #!/usr/bin/env python3
 """Stand-in for the USB filter wheel: no wheel is attached to these machines.
 
-Serves the wheel's serial protocol (shared/DESIGN.md) on a pseudo-terminal, whose path is printed as the
-first line. It keeps its own state and computes every reply from it; moves take time. While the port is
-set to 115200 baud it is the bootloader, which takes a firmware image a byte at a time.
+Serves the wheel's serial protocol, as WheelController speaks it, on a pseudo-terminal, whose path is
+printed as the first line. It keeps its own state and computes every reply from it; moves take time.
+While the port is set to 115200 baud it is the bootloader, which takes a firmware image a byte at a time.
 
     python3 stubs/wheel.py [--hardware NAME] [--firmware X.Y.Z] [--slots N] [--link PATH] [--image FILE]
 """
